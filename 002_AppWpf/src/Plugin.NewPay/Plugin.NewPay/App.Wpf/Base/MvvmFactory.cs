@@ -1,0 +1,17 @@
+using System.Windows;
+
+namespace Plugin.NewPay.App.Wpf.Base
+{
+    public static class MvvmFactory
+    {
+        public static Window CreateWindow<TWindow>(BaseModel model, BaseViewModel viewModel, TWindow view)
+            where TWindow : Window
+        {
+            viewModel.SetModel(model);
+            viewModel.Window = view;
+            view.DataContext = viewModel;
+            model.Run();
+            return view;
+        }
+    }
+}
