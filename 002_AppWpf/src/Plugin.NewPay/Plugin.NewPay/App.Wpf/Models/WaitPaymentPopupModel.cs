@@ -55,6 +55,7 @@ namespace Plugin.NewPay.App.Wpf.Models
         private Visibility _cancelPaymentPreloaderVisibility;
         private Window _guestPaymentPopupView;
         private Task _subscrubeOnPayCallbackTask;
+        private int _paymentFinished;
 
         public IOrder Order { get; set; }
         public IPaymentItem PaymentItem { get; set; }
@@ -307,6 +308,12 @@ namespace Plugin.NewPay.App.Wpf.Models
 
         public void OnPaymentCompleted()
         {
+            if (Interlocked.Exchange(ref _paymentFinished, 1) == 1)
+                return;
+
+            IsPaid = true;
+            _timerPaymentCancel?.Stop();
+
             GuestPaymentView?.Dispatcher.Invoke(() =>
             {
                 GuestPaymentView?.DataContext.Model.ShowGratitude();
@@ -325,7 +332,7 @@ namespace Plugin.NewPay.App.Wpf.Models
 
             if (ViewManager.ShowYesNoPopup(
                 string.Empty,
-                "Вы уверены\nчто хотите подтвердить оплату в ручном режиме?"))
+                "Вы уверены\nчто хотите подтвердить оплату в ручном режиме?") && Interlocked.Exchange(ref _paymentFinished, 1) == 0)
             {
                 GuestPaymentView?.Dispatcher.Invoke(() =>
                 {
@@ -355,6 +362,9 @@ namespace Plugin.NewPay.App.Wpf.Models
                     Log.Error("Не удалось получить SaleToken");
                     return;
                 }
+
+                if (Interlocked.Exchange(ref _paymentFinished, 1) == 1)
+                    return;
 
                 CancelPaymentPreloaderVisibility = Visibility.Visible;
 
@@ -392,6 +402,7 @@ namespace Plugin.NewPay.App.Wpf.Models
             {
                 Log.Error(ex, ex.Message);
                 IsClosing = false;
+                _paymentFinished = 0;
                 CancelPaymentPreloaderVisibility = Visibility.Collapsed;
             }
         }
@@ -483,11 +494,12 @@ namespace Plugin.NewPay.App.Wpf.Models
 
         private void ShowGuestPaymentView()
         {
+            var dispatcher = Dispatcher.CurrentDispatcher;
             Task.Run(() =>
             {
                 try
                 {
-                    ViewModel.Window.Dispatcher.Invoke(() =>
+                    dispatcher.Invoke(() =>
                     {
                         try
                         {
