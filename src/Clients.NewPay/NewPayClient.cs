@@ -45,7 +45,7 @@ namespace Clients.NewPay
             Interlocked.Exchange(ref _requestsCancellation, new CancellationTokenSource()).Cancel();
         }
 
-        public void SubscrubeOnPayCallback(string webSocketServer, string saleToken,
+        public void SubscribeOnPayCallback(string webSocketServer, string saleToken,
             Action<PayCallbackResponse> callback, ManualResetEvent exitEvent)
         {
             using (var socket = new ClientWebSocket())

@@ -38,7 +38,7 @@ namespace Plugin.Tests
             return Task.Run(() =>
             {
                 PayCallbackResponse answer = null;
-                _client.SubscrubeOnPayCallback(sale.DataSocket.WebWocketServer, sale.SaleToken, resp => answer = resp, exitEvent);
+                _client.SubscribeOnPayCallback(sale.DataSocket.WebWocketServer, sale.SaleToken, resp => answer = resp, exitEvent);
                 return answer;
             });
         }

@@ -54,7 +54,7 @@ namespace Plugin.NewPay.App.Wpf.Models
         private Visibility _checkPaymentPreloaderVisibility;
         private Visibility _cancelPaymentPreloaderVisibility;
         private Window _guestPaymentPopupView;
-        private Task _subscrubeOnPayCallbackTask;
+        private Task _subscribeOnPayCallbackTask;
         private int _paymentFinished;
 
         public IOrder Order { get; set; }
@@ -272,9 +272,9 @@ namespace Plugin.NewPay.App.Wpf.Models
                 else
                 {
                     PopupText = "Если ожидание статуса оплаты происходит длительное время, пожалуйста, нажмите на\nкнопку \"Проверить статус оплаты\".";
-                    _subscrubeOnPayCallbackTask = Task.Run(() =>
+                    _subscribeOnPayCallbackTask = Task.Run(() =>
                     {
-                        PluginContext.PaymentClient.SubscrubeOnPayCallback(createResp.DataSocket.WebWocketServer, _saleToken,
+                        PluginContext.PaymentClient.SubscribeOnPayCallback(createResp.DataSocket.WebWocketServer, _saleToken,
                             callbackResp =>
                             {
                                 if (callbackResp.Result)
@@ -565,17 +565,17 @@ namespace Plugin.NewPay.App.Wpf.Models
                         _timerPaymentCancel = null;
                     }
 
-                    if (_subscrubeOnPayCallbackTask != null)
+                    if (_subscribeOnPayCallbackTask != null)
                     {
                         _exitEvent?.Set();
-                        bool completed = _subscrubeOnPayCallbackTask.Wait(TimeSpan.FromSeconds(4));
+                        bool completed = _subscribeOnPayCallbackTask.Wait(TimeSpan.FromSeconds(4));
                         if (completed)
                         {
-                            _subscrubeOnPayCallbackTask.Dispose();
-                            _subscrubeOnPayCallbackTask = null;
+                            _subscribeOnPayCallbackTask.Dispose();
+                            _subscribeOnPayCallbackTask = null;
                         }
                         else
-                            Log.Information("Не удалось закрыть _subscrubeOnPayCallbackTask за отведенное время.");
+                            Log.Information("Не удалось закрыть _subscribeOnPayCallbackTask за отведенное время.");
                     }
                 }
             }
