@@ -38,7 +38,7 @@ namespace Plugin.Tests
             return Task.Run(() =>
             {
                 PayCallbackResponse answer = null;
-                _client.SubscribeOnPayCallback(sale.DataSocket.WebWocketServer, sale.SaleToken, resp => answer = resp, exitEvent);
+                _client.SubscribeOnPayCallback(sale.DataSocket.WebSocketServer, sale.SaleToken, resp => answer = resp, exitEvent);
                 return answer;
             });
         }
@@ -52,7 +52,7 @@ namespace Plugin.Tests
             Assert.Equal(ResponseCodeError.None, sale.CodeError);
             Assert.False(string.IsNullOrEmpty(sale.SaleToken));
             Assert.Equal(_service.Address + "/qr/" + sale.SaleToken, sale.QrKey);
-            Assert.StartsWith("ws://", sale.DataSocket.WebWocketServer);
+            Assert.StartsWith("ws://", sale.DataSocket.WebSocketServer);
         }
 
         [Fact]

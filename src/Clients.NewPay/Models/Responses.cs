@@ -1,4 +1,5 @@
 using Clients.NewPay.Enums;
+using Newtonsoft.Json;
 
 namespace Clients.NewPay.Models
 {
@@ -21,7 +22,8 @@ namespace Clients.NewPay.Models
 
     public class DataSocket
     {
-        public string WebWocketServer { get; set; }
+        [JsonProperty("webWocketServer")]
+        public string WebSocketServer { get; set; }
     }
 
     public class CheckPaymentResponse

@@ -274,7 +274,7 @@ namespace Plugin.NewPay.App.Wpf.Models
                     PopupText = "Если ожидание статуса оплаты происходит длительное время, пожалуйста, нажмите на\nкнопку \"Проверить статус оплаты\".";
                     _subscribeOnPayCallbackTask = Task.Run(() =>
                     {
-                        PluginContext.PaymentClient.SubscribeOnPayCallback(createResp.DataSocket.WebWocketServer, _saleToken,
+                        PluginContext.PaymentClient.SubscribeOnPayCallback(createResp.DataSocket.WebSocketServer, _saleToken,
                             callbackResp =>
                             {
                                 if (callbackResp.Result)
