@@ -202,15 +202,15 @@ namespace Plugin.NewPay.App.Wpf.Models
                         orderSum += orderCompoundItem.CommonModifiers?.Sum(modifier => modifier.ResultSum) ?? 0;
 
                         orderSum += orderCompoundItem.AvailableCommonGroupModifiers?.Sum(modifier =>
-                            modifier.Items.Sum(childModifer =>
-                                childModifer.Product?.Price)) ?? 0;
+                            modifier.Items.Sum(childModifier =>
+                                childModifier.Product?.Price)) ?? 0;
 
                         orderSum += orderCompoundItem.AvailableCommonSimpleModifiers?
                             .Sum(modifier => modifier.Product.Price) ?? 0;
 
                         orderSum += orderCompoundItem.AvailableComponentGroupModifiers?.Sum(modifier =>
-                            modifier.Items.Sum(childModifer =>
-                                childModifer.Product?.Price)) ?? 0;
+                            modifier.Items.Sum(childModifier =>
+                                childModifier.Product?.Price)) ?? 0;
 
                         orderSum += orderCompoundItem.AvailableComponentSimpleModifiers?
                             .Sum(modifier => modifier.Product.Price) ?? 0;
@@ -516,13 +516,13 @@ namespace Plugin.NewPay.App.Wpf.Models
                         }
                         catch (Exception ex)
                         {
-                            Log.Information("Гостевое окно не удалось вывести: {ErrorMEssage}", ex.Message);
+                            Log.Information("Гостевое окно не удалось вывести: {ErrorMessage}", ex.Message);
                         }
                     });
                 }
                 catch (Exception ex)
                 {
-                    Log.Information("Гостевое окно не удалось вывести: {ErrorMEssage}", ex.Message);
+                    Log.Information("Гостевое окно не удалось вывести: {ErrorMessage}", ex.Message);
                 }
             });
 
